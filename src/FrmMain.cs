@@ -442,7 +442,7 @@ namespace POSUpdate
             StringBuilder returnStr = new StringBuilder();
             for (int i = 0; i < chr.Length; ++i)
             {
-                char t = Convert.ToChar(Convert.ToInt16(chr[i]) + (chr.Length - (i + 1) - 2) * 2);
+                char t = Convert.ToChar(Convert.ToInt32(chr[i]) + (chr.Length - (i + 1) - 2) * 2);
                 returnStr.Append(t);
             }
 
@@ -467,7 +467,7 @@ namespace POSUpdate
 
             for (int i = 0; i < len; ++i)
             {
-                char ch = Convert.ToChar(Convert.ToInt16(sourceChar[i]) - (len - (i + 1) - 2) * 2);
+                char ch = Convert.ToChar(Convert.ToInt32(sourceChar[i]) - (len - (i + 1) - 2) * 2);
                 returnStr.Append(ch);
             }
             sourceChar = returnStr.ToString().ToCharArray();

@@ -1,0 +1,6 @@
+namespace iShopFsPOS.DAL
+{
+    public class DbHelper
+    {
+    }
+}
