@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
 using Xunit;
 
 namespace POSUpdate.Tests
@@ -28,6 +31,45 @@ namespace POSUpdate.Tests
             FrmMain.SetLocalSysParam("pos", "other", "1", ini);
             Assert.Equal("V420130601", FrmMain.GetLocalSysParam("pos", "posVersion", "20120101", ini));
             Assert.Equal("1", FrmMain.GetLocalSysParam("pos", "other", "20120101", ini));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void CheckVersionFindsTheServerNewerOnlyForAGreaterNumber()
+        {
+            FrmMain form = new FrmMain(string.Empty);
+            MethodInfo check = typeof(FrmMain).GetMethod("CheckVersion", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<string, string, bool> newer = (server, local) => (bool)check.Invoke(form, new object[] { server, local });
+            Assert.True(newer("V420130601", "V320130101"));
+            Assert.False(newer("V420130101", "V420130101"));
+            Assert.False(newer("V420130101", "V420130601"));
+            Assert.False(newer("V4X", "V420130101"));
+            Assert.False(newer(null, "V420130101"));
+        }
+
+        [Fact]
+        public void UnZipKeepsPosUpdateDropsTheFirstFolderAndSkipsEntriesOutsideTheFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string install = Path.Combine(dir, "install");
+            Directory.CreateDirectory(install);
+            File.WriteAllText(Path.Combine(install, "POSUpdate.exe"), "installed");
+            string zipFile = Path.Combine(dir, "POSUpdate.zip");
+            using (ZipArchive zip = new ZipArchive(File.Create(zipFile), ZipArchiveMode.Create))
+            {
+                foreach (string name in new[] { "POS.net.exe", "POSUpdate.exe", "POS\\a.txt", "x/../../outside.txt" })
+                {
+                    using (StreamWriter entry = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
+                        entry.Write(name);
+                    }
+                }
+            }
+            UnZipClass.UnZip(zipFile, install, string.Empty);
+            Assert.Equal("POS.net.exe", File.ReadAllText(Path.Combine(install, "POS.net.exe")));
+            Assert.Equal("installed", File.ReadAllText(Path.Combine(install, "POSUpdate.exe")));
+            Assert.Equal("POS\\a.txt", File.ReadAllText(Path.Combine(install, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
             Directory.Delete(dir, true);
         }
     }
