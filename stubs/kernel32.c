@@ -81,13 +81,13 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     char *text;
     int count, i, in_section = 0, len;
     char **lines = read_lines(path, &text, &count);
-    const char *value = def ? def : "";
+    const char *value = def ? def : "", *found;
 
     for (i = 0; i < count; i++) {
         if (is_section(lines[i]))
             in_section = names(lines[i], "[", section, ']') != NULL;
-        else if (in_section && names(lines[i], "", key, '=')) {
-            value = skip_space(names(lines[i], "", key, '='));
+        else if (in_section && (found = names(lines[i], "", key, '='))) {
+            value = skip_space(found);
             break;
         }
     }
@@ -108,17 +108,15 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
 long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
 {
     char *text, *local;
-    int count, i, in_section = 0, found = 0, at = -1, replace = -1;
+    int count, i, in_section = 0, at = -1, replace = -1;
     char **lines = read_lines(path, &text, &count);
     FILE *f;
 
     for (i = 0; i < count && replace < 0; i++) {
         if (is_section(lines[i])) {
             in_section = names(lines[i], "[", section, ']') != NULL;
-            if (in_section) {
-                found = 1;
+            if (in_section)
                 at = i;
-            }
         } else if (in_section && names(lines[i], "", key, '='))
             replace = i;
         else if (in_section && *skip_space(lines[i]))
@@ -136,7 +134,7 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
             if (i == at && replace < 0)
                 fprintf(f, "%s=%s\r\n", key, value);
         }
-        if (!found)
+        if (at < 0)
             fprintf(f, "[%s]\r\n%s=%s\r\n", section, key, value);
         fclose(f);
     }

@@ -24,6 +24,7 @@ static class PosServer
             HttpListenerContext context = listener.GetContext();
             string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring(new Uri(args[0]).AbsolutePath.Length));
             Console.WriteLine(context.Request.HttpMethod + " " + path);
+            string served = Path.Combine(args[1], path);
             byte[] body = new byte[0];
             if (context.Request.HttpMethod == "POST" && path == "ProCode/Rtm/PosService.asmx")
             {
@@ -37,9 +38,9 @@ static class PosServer
                     + "</GetPosVersionResult></GetPosVersionResponse></soap:Body></soap:Envelope>");
                 context.Response.ContentType = "text/xml; charset=utf-8";
             }
-            else if (File.Exists(Path.Combine(args[1], path)))
+            else if (File.Exists(served))
             {
-                body = File.ReadAllBytes(Path.Combine(args[1], path));
+                body = File.ReadAllBytes(served);
             }
             else
             {
