@@ -324,6 +324,9 @@ namespace POSUpdate
         private string DownloadFile(string serverName, string fileName, MyThreadMessageProg showMsgProg, string pathPos)
         {
             string fileSavePath = "";
+            HttpWebResponse response = null;
+            Stream instream = null;
+            Stream outstream = null;
             try
             {
                 //服务器压缩文件路径
@@ -337,12 +340,12 @@ namespace POSUpdate
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverFilePath);
                 //打开请求
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 //获取流信息
-                Stream instream = response.GetResponseStream();
+                instream = response.GetResponseStream();
                 //创建本地文件写入流
-                Stream outstream = new FileStream(strFilePath, FileMode.Create);
+                outstream = new FileStream(strFilePath, FileMode.Create);
 
                 //已下载的字节数
                 long _countBytes = 0;
@@ -362,9 +365,9 @@ namespace POSUpdate
                     outstream.Write(b, 0, k);
                     k = instream.Read(b, 0, b.Length);
 
-                    tempMsg++;
+                    tempMsg = _countBytes / 1024;
 
-                    if (tempMsg > tempTotal)
+                    if (tempTotal > 0 && tempMsg > tempTotal)
                     {
                         tempMsg = tempTotal;
                     }
@@ -383,6 +386,21 @@ namespace POSUpdate
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (outstream != null)
+                {
+                    outstream.Close();
+                }
+                if (instream != null)
+                {
+                    instream.Close();
+                }
+                if (response != null)
+                {
+                    response.Close();
+                }
             }
             return fileSavePath;
         }

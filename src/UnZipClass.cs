@@ -58,7 +58,7 @@ namespace POSUpdate
                             {
                                 #region 过滤掉子目录的
                                 //过滤掉子目录的
-                                int indexOf = theEntry.Name.IndexOf("\\");
+                                int indexOf = theEntry.Name.IndexOfAny(new char[] { '\\', '/' });
                                 string name = theEntry.Name;
                                 if (indexOf >= 0)
                                 {

@@ -57,7 +57,7 @@ namespace POSUpdate.Tests
             string zipFile = Path.Combine(dir, "POSUpdate.zip");
             using (ZipArchive zip = new ZipArchive(File.Create(zipFile), ZipArchiveMode.Create))
             {
-                foreach (string name in new[] { "POS.net.exe", "POSUpdate.exe", "POS\\a.txt", "x/../../outside.txt" })
+                foreach (string name in new[] { "POS.net.exe", "POSUpdate.exe", "POS\\a.txt", "POS/b.txt", "x/../../outside.txt" })
                 {
                     using (StreamWriter entry = new StreamWriter(zip.CreateEntry(name).Open()))
                     {
@@ -69,6 +69,7 @@ namespace POSUpdate.Tests
             Assert.Equal("POS.net.exe", File.ReadAllText(Path.Combine(install, "POS.net.exe")));
             Assert.Equal("installed", File.ReadAllText(Path.Combine(install, "POSUpdate.exe")));
             Assert.Equal("POS\\a.txt", File.ReadAllText(Path.Combine(install, "a.txt")));
+            Assert.Equal("POS/b.txt", File.ReadAllText(Path.Combine(install, "b.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
             Directory.Delete(dir, true);
         }
