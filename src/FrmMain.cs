@@ -15,7 +15,7 @@ namespace POSUpdate
     public partial class FrmMain : Form
     {
         private Thread _thread;
-        private string _startParth = Application.StartupPath;
+        private string _startPath = Application.StartupPath;
         private string _appTitle = "思迅eShop商业管理系统4";
         private string _zipPassword = string.Empty;
         string _logFile = Application.StartupPath + "\\log\\POSStart" + DateTime.Today.ToString("yyyyMMdd") + ".txt";
@@ -187,19 +187,19 @@ namespace POSUpdate
             }
         }
 
-        private bool CheckVersion(string severV, string localV)
+        private bool CheckVersion(string serverV, string localV)
         {
-            if (severV == null || localV == null)
+            if (serverV == null || localV == null)
             {
                 return false;
             }
-            severV = severV.Replace("V4", string.Empty).Replace("V3", string.Empty).Trim();
+            serverV = serverV.Replace("V4", string.Empty).Replace("V3", string.Empty).Trim();
             localV = localV.Replace("V4", string.Empty).Replace("V3", string.Empty).Trim();
-            if (this.TryInt(severV, 0) == 0 || this.TryInt(localV, 0) == 0)
+            if (this.TryInt(serverV, 0) == 0 || this.TryInt(localV, 0) == 0)
             {
                 return false;
             }
-            if (this.TryInt(severV, 0) > this.TryInt(localV, 0))
+            if (this.TryInt(serverV, 0) > this.TryInt(localV, 0))
             {
                 return true;
             }
@@ -209,11 +209,11 @@ namespace POSUpdate
         private string GetServerName()
         {
             string str = "";
-            if (File.Exists(_startParth + "\\Application.xml"))
+            if (File.Exists(_startPath + "\\Application.xml"))
             {
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
-                document.Load(_startParth + "\\Application.xml");
+                document.Load(_startPath + "\\Application.xml");
                 XmlNamespaceManager ns = new XmlNamespaceManager(document.NameTable);
                 XmlNode node = document.SelectSingleNode("applicationConfig/ServerUrl", ns);
                 str = node.InnerText;
@@ -228,7 +228,7 @@ namespace POSUpdate
         /// <returns></returns>
         private string GetProductVersion()
         {
-            FileVersionInfo version = FileVersionInfo.GetVersionInfo(_startParth + "\\" + _startName);
+            FileVersionInfo version = FileVersionInfo.GetVersionInfo(_startPath + "\\" + _startName);
             return version.Comments;
         }
 
@@ -242,7 +242,7 @@ namespace POSUpdate
             {
                 //启动POS主程序
                 WriteLog("POS机启动...");
-                Process.Start(_startParth + "\\" + _startName);
+                Process.Start(_startPath + "\\" + _startName);
             }
             else
             {
@@ -253,7 +253,7 @@ namespace POSUpdate
                     p.Close();
                 }
                 WriteLog("POS机启动...");
-                Process.Start(_startParth + "\\" + _startName);
+                Process.Start(_startPath + "\\" + _startName);
             }
             Application.Exit();
         }
@@ -267,7 +267,7 @@ namespace POSUpdate
 
             try
             {
-                string pathPos = _startParth + "\\";
+                string pathPos = _startPath + "\\";
 
                 string serverUrl = this._httpParentUrl;
                 if (serverUrl == string.Empty)

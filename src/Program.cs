@@ -11,7 +11,7 @@ namespace POSUpdate
         [STAThread]
         static void Main(string[] args)
         {
-            string praentUrl = string.Empty;
+            string parentUrl = string.Empty;
             if (args != null && args.Length == 1)
             {
                 if (string.IsNullOrEmpty(args[0]))
@@ -20,16 +20,16 @@ namespace POSUpdate
                 }
                 if (args[0].Trim() != string.Empty)
                 {
-                    praentUrl = args[0].Trim();
+                    parentUrl = args[0].Trim();
                 }
             }
             else
             {
-                praentUrl = string.Empty;
+                parentUrl = string.Empty;
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new FrmMain(praentUrl));
+            Application.Run(new FrmMain(parentUrl));
         }
     }
 }

@@ -10,12 +10,12 @@ namespace POSUpdate
         /// <summary>
         /// 解压文件
         /// </summary>
-        /// <param name="FileToUpZip">要解压的文件</param>
+        /// <param name="FileToUnZip">要解压的文件</param>
         /// <param name="ZipedFolder">解压到指定的文件夹</param>
         /// <param name="Password">压缩密码</param>
-        public static void UnZip(string FileToUpZip, string ZipedFolder, string Password)
+        public static void UnZip(string FileToUnZip, string ZipedFolder, string Password)
         {
-            if (!File.Exists(FileToUpZip))
+            if (!File.Exists(FileToUnZip))
             {
                 return;
             }
@@ -37,7 +37,7 @@ namespace POSUpdate
                     baseFolder += Path.DirectorySeparatorChar;
                 }
 
-                s = new ZipInputStream(File.OpenRead(FileToUpZip));
+                s = new ZipInputStream(File.OpenRead(FileToUnZip));
                 s.Password = Password;
 
                 while ((theEntry = s.GetNextEntry()) != null)
