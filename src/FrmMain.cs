@@ -23,7 +23,7 @@ namespace POSUpdate
         private delegate void MyThreadMessageProg(string message, int value);
         private string _startName = "POS.net.exe";
         private string _transferName = "eShop4Transfer.exe";
-        private string _OperName = "POS.net";
+        private string _startProcessName = "POS.net";
         private string _httpParentUrl = string.Empty;
 
         private string _initFile = Application.StartupPath + "\\eShop4POS.ini";
@@ -113,13 +113,13 @@ namespace POSUpdate
                 else
                 {
                     //关闭POS.net进行升级
-                    Process[] myProcesses = Process.GetProcessesByName(_OperName);
+                    Process[] myProcesses = Process.GetProcessesByName(_startProcessName);
                     while (myProcesses.Length > 0)
                     {
                         myProcesses[0].Kill();
                         myProcesses[0].WaitForExit();
                         myProcesses[0].Close();
-                        myProcesses = Process.GetProcessesByName(_OperName);
+                        myProcesses = Process.GetProcessesByName(_startProcessName);
                     }
 
                     _thread = new Thread(new ThreadStart(UpdatePOS));
@@ -237,7 +237,7 @@ namespace POSUpdate
         /// </summary>
         private void StartPOS()
         {
-            Process[] myProcesses = Process.GetProcessesByName(_OperName);
+            Process[] myProcesses = Process.GetProcessesByName(_startProcessName);
             if (myProcesses.Length == 0)
             {
                 //启动POS主程序
