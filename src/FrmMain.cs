@@ -335,8 +335,8 @@ namespace POSUpdate
                 //压缩文件下载后存放地址
                 string strFilePath = pathPos;
                 serverFilePath = serverFilePath.TrimEnd(new char[] { '/' });
-                serverFilePath = serverFilePath + @"/POS/" + fileName.ToString();
-                strFilePath = strFilePath + fileName.ToString();
+                serverFilePath = serverFilePath + @"/POS/" + fileName;
+                strFilePath = strFilePath + fileName;
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverFilePath);
                 //打开请求

@@ -92,7 +92,7 @@ namespace POSUpdate
                                 using (streamWriter = File.Create(fileName))
                                 {
                                     int size = 2048;
-                                    byte[] data = new byte[2048];
+                                    byte[] data = new byte[size];
                                     while (true)
                                     {
                                         size = s.Read(data, 0, data.Length);
